@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using Jotunn.Extensions;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using System;
 using System.Globalization;
 

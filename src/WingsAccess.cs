@@ -25,6 +25,22 @@ namespace Wings
         public const string ZdoType = "ValvoVex.Wings.type";
         public const string ZdoColor = "ValvoVex.Wings.color";
 
+        /// <summary>Writes the local player's wings state to its own ZDO, where other clients read it.</summary>
+        public static void WriteZdo(Player player)
+        {
+            ZNetView nview = player.GetComponent<ZNetView>();
+            if (nview == null || !nview.IsValid())
+            {
+                return;
+            }
+            WingType type = TypeOf(player);
+            ZDO zdo = nview.GetZDO();
+            zdo.Set(ZdoHasWings, HasWings(player));
+            zdo.Set(ZdoFlying, IsFlying(player));
+            zdo.Set(ZdoType, type.Id);
+            zdo.Set(ZdoColor, ColorUtility.ToHtmlStringRGB(ColorOf(player, type)));
+        }
+
         /// <summary>The wing type the local player wears (EveryoneHasWings, or the highest-priority type whose unlock items they have). Null: no wings.</summary>
         public static WingType LocalWingType(Player player)
         {
