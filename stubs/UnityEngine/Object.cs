@@ -19,7 +19,6 @@ namespace UnityEngine
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public override bool Equals(object o) => o is Object u ? this == u : o == null && IsNull(this);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => name;
 
         /// <summary>Destroyed at the end of the current frame, as in Unity.</summary>
         public static void Destroy(Object obj)
@@ -84,7 +83,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         /// <summary>The first active object of that name.</summary>
         public static GameObject Find(string name) => Live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
