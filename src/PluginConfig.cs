@@ -1,8 +1,12 @@
 using BepInEx.Configuration;
+using HarmonyLib;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using UnityEngine;
 
 namespace Wings
 {
@@ -13,8 +17,7 @@ namespace Wings
     {
         private const string GeneralSection = "1 - General";
         private const string FlightSection = "2 - Flight";
-        public const string LooksSectionName = "3 - Looks";
-        private const string LookSection = LooksSectionName;
+        private const string LookSection = "3 - Looks";
         private const string DebugSection = "9 - Debug";
 
         public static ConfigEntry<bool> EveryoneHasWings { get; private set; }
@@ -62,7 +65,7 @@ namespace Wings
             WingType = config.BindConfig(LookSection, "WingType", "FallenValkyrie",
                 "The wings everyone wears when EveryoneHasWings is on. (Otherwise each player wears the unlocked wing type with the highest Priority.) Each type has its own section below for unlocking, flight and looks.",
                 true, 10,
-                new AcceptableValueList<string>(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(WingTypes.All, t => t.Id))));
+                new AcceptableValueList<string>(WingTypes.All.Select(t => t.Id).ToArray()));
             ShowWingsOnGround = config.BindConfig(LookSection, "ShowWingsOnGround", false,
                 "Keep the folded wings visible while not flying. Off: they shrink away after landing (ShrinkSeconds).", true, 9);
             GrowSeconds = config.BindConfig(LookSection, "GrowSeconds", 1f,
@@ -153,9 +156,9 @@ namespace Wings
 
             Log.Guard("Config migration", () =>
             {
-                System.Collections.Generic.Dictionary<ConfigDefinition, string> orphaned = HarmonyLib.AccessTools
+                Dictionary<ConfigDefinition, string> orphaned = AccessTools
                     .Property(typeof(ConfigFile), "OrphanedEntries")?.GetValue(config) as
-                    System.Collections.Generic.Dictionary<ConfigDefinition, string>;
+                    Dictionary<ConfigDefinition, string>;
                 if (orphaned == null)
                 {
                     return;
@@ -187,7 +190,7 @@ namespace Wings
                 var colorDef = new ConfigDefinition(LookSection, "WingColor");
                 if (orphaned.TryGetValue(colorDef, out string colorValue))
                 {
-                    if (UnityEngine.ColorUtility.TryParseHtmlString(colorValue.Trim(), out UnityEngine.Color c))
+                    if (ColorUtility.TryParseHtmlString(colorValue.Trim(), out Color c))
                     {
                         h.Color.Value = c;
                     }
@@ -202,9 +205,9 @@ namespace Wings
         {
             Log.Guard("Flight config migration", () =>
             {
-                System.Collections.Generic.Dictionary<ConfigDefinition, string> orphaned = HarmonyLib.AccessTools
+                Dictionary<ConfigDefinition, string> orphaned = AccessTools
                     .Property(typeof(ConfigFile), "OrphanedEntries")?.GetValue(config) as
-                    System.Collections.Generic.Dictionary<ConfigDefinition, string>;
+                    Dictionary<ConfigDefinition, string>;
                 if (orphaned == null)
                 {
                     return;
@@ -221,7 +224,7 @@ namespace Wings
                     }
                     foreach (WingType t in WingTypes.All)
                     {
-                        foreach (System.Collections.Generic.KeyValuePair<ConfigDefinition, ConfigEntryBase> entry in config)
+                        foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> entry in config)
                         {
                             if (entry.Key.Section == t.Section && entry.Key.Key == key)
                             {
@@ -234,7 +237,7 @@ namespace Wings
             });
         }
 
-        public static UnityEngine.Vector3 ParseVector(string text, UnityEngine.Vector3 fallback)
+        public static Vector3 ParseVector(string text, Vector3 fallback)
         {
             string[] parts = (text ?? "").Split(',');
             if (parts.Length != 3)
@@ -249,12 +252,12 @@ namespace Wings
                     return fallback;
                 }
             }
-            return new UnityEngine.Vector3(values[0], values[1], values[2]);
+            return new Vector3(values[0], values[1], values[2]);
         }
 
         public static string Describe() =>
             $"everyone={EveryoneHasWings.Value} ({WingType.Value}), landOnTouch={LandOnTouch.Value}; " +
-            string.Join("; ", System.Linq.Enumerable.Select(WingTypes.All, t =>
+            string.Join("; ", WingTypes.All.Select(t =>
                 $"{t.Id}: unlock=[{t.UnlockItems.Value}] prio={t.Priority.Value} speed={t.FlySpeed.Value:0.##}/{t.FlySlowSpeed.Value:0.##} " +
                 $"sprint x{t.SprintMultiplier.Value:0.##} vertical={t.VerticalSpeed.Value:0.##} accel={t.Acceleration.Value:0.###} " +
                 $"stamina {t.StaminaDrain.Value:0.##}/s sprint {t.SprintStaminaDrain.Value:0.##}/s takeoff {t.TakeOffStamina.Value:0.##}"));
