@@ -233,7 +233,7 @@ namespace Wings
 			{
 				_wings.SetActive(active);
 				_clothRunning = false;
-				foreach (Cloth c in _cloths ?? System.Array.Empty<Cloth>())
+				foreach (Cloth c in _cloths ?? Array.Empty<Cloth>())
 				{
 					c.enabled = false;
 				}
@@ -383,7 +383,7 @@ namespace Wings
 					Transform anchor = _chest != null ? _chest : _visual;
 					// The effect is not parented, so it stays where it was spawned as the player
 					// moves on.
-					UnityEngine.Object.Instantiate(fx, anchor.position, anchor.rotation);
+					Instantiate(fx, anchor.position, anchor.rotation);
 				}
 			}
 		}
@@ -511,10 +511,10 @@ namespace Wings
 				return;
 			}
 
-			bool attacking = _playerAnimator.GetBool(FallingParam);
+			bool falling = _playerAnimator.GetBool(FallingParam);
 			// Any frame in an attack or with falling unset restarts the timer, so the pose counts
 			// as steady only after 0.5 s of falling without an attack.
-			if (_player.InAttack() || !attacking)
+			if (_player.InAttack() || !falling)
 			{
 				_lastAttackTime = Time.time;
 			}
@@ -522,7 +522,7 @@ namespace Wings
 			bool released = Time.time - _lastAttackTime > 0.5f;
 
 			// Capture the steady falling pose; the local player only while off the ground.
-			if (released && attacking && (_player != Player.m_localPlayer || !_player.IsOnGround()))
+			if (released && falling && (_player != Player.m_localPlayer || !_player.IsOnGround()))
 			{
 				// Captured on every steady frame, so the held pose is the most recent steady one.
 				for (int i = 0; i < _legs.Length; i++)
@@ -554,8 +554,8 @@ namespace Wings
 			{
 				return;
 			}
-			GameObject visual = VisualField.Invoke(_player);
-			_playerAnimator = AnimatorField.Invoke(_player);
+			GameObject visual = VisualField(_player);
+			_playerAnimator = AnimatorField(_player);
 			if (visual == null || _playerAnimator == null)
 			{
 				return;
@@ -644,10 +644,10 @@ namespace Wings
 				}
 			}
 			// Cloth on hidden renderers would only cost simulation; drop it.
-			foreach (Cloth vis in wings.GetComponentsInChildren<Cloth>(true)
-				.Where(c => !((Renderer)c.GetComponent<SkinnedMeshRenderer>()).enabled).ToArray())
+			foreach (Cloth cloth in wings.GetComponentsInChildren<Cloth>(true)
+				.Where(c => !c.GetComponent<SkinnedMeshRenderer>().enabled).ToArray())
 			{
-				DestroyImmediate(vis);
+				DestroyImmediate(cloth);
 			}
 			// Collected after the cloth on hidden renderers is gone, so only visible cloth is
 			// simulated.
@@ -726,8 +726,7 @@ namespace Wings
 		{
 			// Includes inactive objects; with duplicate names the first in this order wins, and
 			// null means no match.
-			Transform[] all = parent.GetComponentsInChildren<Transform>(true);
-			foreach (Transform t in all)
+			foreach (Transform t in parent.GetComponentsInChildren<Transform>(true))
 			{
 				if (t.name == name)
 				{
